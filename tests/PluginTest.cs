@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using BuildMenuQOL.Example;
+using Xunit;
+
+// Harmony's patches and the plug-in's state are static: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BuildMenuQOL.Tests
+{
+    /// <summary>Each test gets the start's scene with the plug-in loaded as the start loads it,
+    /// and reads the plug-in's log from the console.</summary>
+    public abstract class PluginTest : IDisposable
+    {
+        private readonly TextWriter _console = System.Console.Out;
+        private readonly StringWriter _log = new StringWriter();
+
+        protected PluginTest()
+        {
+            System.Console.SetOut(_log);
+            Host = new Host();
+        }
+
+        protected Host Host { get; }
+
+        protected GameScene Scene => Host.Scene;
+
+        protected string Log => _log.ToString();
+
+        protected void Run(params string[] lines) => Host.Run(lines);
+
+        public void Dispose()
+        {
+            Host.Unload();
+            System.Console.SetOut(_console);
+        }
+    }
+}
