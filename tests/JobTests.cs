@@ -77,7 +77,9 @@ namespace BuildMenuQOL.Tests
         {
             Run("BackQuote", "wait 8");
             Scene.Player.GetInventory().RemoveItem(Scene.Shield);
-            Run("BackQuote", "wait 8");
+            Run("BackQuote");
+            Assert.False(Scene.Player.IsEquipActionQueued(Scene.Shield));
+            Run("wait 8");
             Assert.Same(Scene.Sword, Scene.Player.RightItem);
             Assert.Null(Scene.Player.LeftItem);
 
@@ -225,7 +227,7 @@ namespace BuildMenuQOL.Tests
         [Fact]
         public void EachBadgeFollowsItsShowSettingAndTheRepairBadgeHidesOnAGamepad()
         {
-            Run("menu", "E", "E", "E", "set Hotkeys/Show Repair Hotkey Badge = false");
+            Run("menu", "wait 10", "E", "E", "E", "set Hotkeys/Show Repair Hotkey Badge = false");
             Assert.False(RepairBadge!.isActiveAndEnabled);
             Run("set Hotkeys/Show Repair Hotkey Badge = true", "gamepad");
             Assert.False(RepairBadge.isActiveAndEnabled);
