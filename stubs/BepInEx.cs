@@ -1,8 +1,11 @@
 // A plain stand-in for the mod loader's plug-in API (BepInEx, BepInEx.Configuration,
 // BepInEx.Logging), not the mod loader: only the members BuildMenuQOL calls, plus what the host
-// needs to change a setting. Settings live in memory; log lines go to the console.
+// needs to change a setting. Settings start from the plug-in's config file where there is one
+// (BepInEx/config/GUID.cfg under the working folder: [Section] lines, then Key = Value) and then
+// live in memory; log lines go to the console.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -34,7 +37,7 @@ namespace BepInEx
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("A plug-in needs [BepInPlugin].");
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile();
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
         }
 
         public ManualLogSource Logger { get; }
@@ -72,6 +75,24 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         private readonly Dictionary<string, ConfigEntryBase> _entries = new Dictionary<string, ConfigEntryBase>();
+        private readonly Dictionary<string, string> _fileValues = new Dictionary<string, string>();
+
+        public ConfigFile(string path)
+        {
+            string section = "";
+            foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : Array.Empty<string>())
+            {
+                string[] pair = line.Split('=', 2);
+                if (line.Trim().StartsWith('['))
+                {
+                    section = line.Trim().Trim('[', ']');
+                }
+                else if (pair.Length == 2)
+                {
+                    _fileValues[section + "/" + pair[0].Trim()] = pair[1].Trim();
+                }
+            }
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -79,6 +100,10 @@ namespace BepInEx.Configuration
             {
                 entry = new ConfigEntry<T>(defaultValue);
                 _entries.Add(section + "/" + key, entry);
+                if (_fileValues.TryGetValue(section + "/" + key, out string? text))
+                {
+                    entry.SetSerializedValue(text);
+                }
             }
 
             return (ConfigEntry<T>)entry;

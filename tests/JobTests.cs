@@ -313,16 +313,23 @@ namespace BuildMenuQOL.Tests
 
     public class VerboseLoggingTests : PluginTest
     {
-        [Fact]
-        public void VerboseLoggingTellsWhyAPressWasIgnoredAndDumpsTheTabHint()
+        public VerboseLoggingTests()
+            : base("[Debug]\nVerbose Logging = true\n")
         {
-            Run("chat", "BackQuote");
-            Assert.DoesNotContain("[verbose]", Log);
+        }
 
-            Run("set Debug/Verbose Logging = true", "BackQuote", "chat", "menu", "wait 20");
+        [Fact]
+        public void VerboseLoggingTellsThePatchResultsWhyAPressWasIgnoredAndTheTabHintsShape()
+        {
+            Run("chat", "BackQuote", "chat", "menu", "wait 20");
+            Assert.Contains("Installed TabHandler keyboard-navigation interception.", Log);
             Assert.Contains("Repair hotkey ignored: chat is active.", Log);
             Assert.Contains("Tab badge discovery: hint at Hud/BuildHud/TabContainer/InputHelp", Log);
             Assert.Contains("KeyboardHint: RectTransform", Log);
+
+            int before = Log.Length;
+            Run("set Debug/Verbose Logging = false", "chat", "BackQuote");
+            Assert.DoesNotContain("[verbose]", Log.Substring(before));
         }
     }
 }

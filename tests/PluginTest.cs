@@ -15,9 +15,18 @@ namespace BuildMenuQOL.Tests
         private readonly TextWriter _console = System.Console.Out;
         private readonly StringWriter _log = new StringWriter();
 
-        protected PluginTest()
+        private const string ConfigPath = "BepInEx/config/" + BuildMenuQOLPlugin.PluginGuid + ".cfg";
+
+        /// <summary>The config text, when given, is the plug-in's config file as it loads.</summary>
+        protected PluginTest(string? config = null)
         {
             System.Console.SetOut(_log);
+            if (config != null)
+            {
+                Directory.CreateDirectory("BepInEx/config");
+                File.WriteAllText(ConfigPath, config);
+            }
+
             Host = new Host();
         }
 
@@ -32,6 +41,10 @@ namespace BuildMenuQOL.Tests
         public void Dispose()
         {
             Host.Unload();
+            if (File.Exists(ConfigPath))
+            {
+                File.Delete(ConfigPath);
+            }
             System.Console.SetOut(_console);
         }
     }
