@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Blocking, BuildSkill }
+    public enum SkillType { None, BuildSkill }
 }
 
 public class ItemDrop
@@ -449,8 +449,8 @@ public sealed class GameScene
 
     public GameScene()
     {
-        Sword = NewItem("Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);
-        Shield = NewItem("Shield", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking);
+        Sword = NewItem("Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None);
+        Shield = NewItem("Shield", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None);
         Hammer = NewItem("Hammer", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.BuildSkill);
         GameObject pieces = Root("Pieces");
         pieces.SetActive(false);

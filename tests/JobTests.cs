@@ -88,6 +88,17 @@ namespace BuildMenuQOL.Tests
         }
 
         [Fact]
+        public void AnEquipThatLeftTheQueueWithoutTheHammerIsGivenUpAfterTheGracePeriod()
+        {
+            Run("BackQuote");
+            Scene.Player.GetInventory().RemoveItem(Scene.Hammer);
+            Run("wait 22");
+            Scene.Player.GetInventory().AddItem(Scene.Hammer);
+            Run("BackQuote");
+            Assert.True(Scene.Player.IsEquipActionQueued(Scene.Hammer));
+        }
+
+        [Fact]
         public void AnEquipThatTakesLongerThanTheHardCapSelectsNothing()
         {
             Scene.Player.m_equipDelay = 95f;
