@@ -46,7 +46,7 @@ namespace BuildMenuQOL.Example
                     case "":
                         break;
                     case "wait":
-                        for (int i = 1; i < int.Parse(rest); i++)
+                        for (int i = 1, frames = int.Parse(rest); i < frames; i++)
                         {
                             Frame();
                         }

@@ -202,6 +202,8 @@ public class BuildUi : MonoBehaviour
 
     public bool SearchFieldFocused { get; set; }
 
+    private bool OnRecentTab => m_pieceLists[m_currentPieceList] == m_recentPieceList;
+
     public void OnTabChanged(int index)
     {
         m_currentPieceList = index;
@@ -228,7 +230,7 @@ public class BuildUi : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTagButtons(bool configureNavigation)
     {
-        SetTagListActive(m_pieceLists[m_currentPieceList] != m_recentPieceList, configureNavigation);
+        SetTagListActive(!OnRecentTab, configureNavigation);
     }
 
     private void SetTagListActive(bool active, bool configureNavigation)
@@ -244,7 +246,7 @@ public class BuildUi : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePieceButtons()
     {
-        m_specialButtonsContainer.gameObject.SetActive(m_pieceLists[m_currentPieceList] != m_recentPieceList);
+        m_specialButtonsContainer.gameObject.SetActive(!OnRecentTab);
         ConfigureButtonNavigation();
     }
 
