@@ -1689,7 +1689,7 @@ namespace BuildMenuQOL
             PropertyInfo? candidate;
             try
             {
-                candidate = type.GetProperty("text", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                candidate = type.GetProperty("text", AnyInstance);
             }
             catch (AmbiguousMatchException)
             {
