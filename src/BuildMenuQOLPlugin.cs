@@ -1373,9 +1373,9 @@ namespace BuildMenuQOL
                 return;
             }
 
-            foreach (KeyValuePair<Component, PropertyInfo> text_ in badge.Texts)
+            foreach (KeyValuePair<Component, PropertyInfo> textEntry in badge.Texts)
             {
-                if (text_.Key == null)
+                if (textEntry.Key == null)
                 {
                     continue;
                 }
@@ -1384,9 +1384,9 @@ namespace BuildMenuQOL
                 {
                     // Writing only on change keeps the UI text from being marked dirty every
                     // frame.
-                    if (text_.Value.GetValue(text_.Key) as string != text)
+                    if (textEntry.Value.GetValue(textEntry.Key) as string != text)
                     {
-                        text_.Value.SetValue(text_.Key, text);
+                        textEntry.Value.SetValue(textEntry.Key, text);
                     }
                 }
                 catch
