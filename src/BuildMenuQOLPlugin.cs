@@ -1949,9 +1949,8 @@ namespace BuildMenuQOL
         private static IEnumerable<CodeInstruction> NavigationUpdateTranspiler(
             IEnumerable<CodeInstruction> instructions)
         {
-            Type? inputType = AccessTools.TypeByName("ZInput");
-            MethodInfo? getKey = inputType == null ? null :
-                AccessTools.Method(inputType, "GetKey", new[] { typeof(KeyCode), typeof(bool) });
+            MethodInfo? getKey = ZInputType == null ? null :
+                AccessTools.Method(ZInputType, "GetKey", new[] { typeof(KeyCode), typeof(bool) });
             MethodInfo? shortcutPressed = AccessTools.Method(
                 typeof(BuildMenuQOLPlugin), nameof(IsConfiguredFilterShortcutPressed));
 
