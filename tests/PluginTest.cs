@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using BuildMenuQOL.Example;
 using Xunit;
 
@@ -21,6 +22,16 @@ namespace BuildMenuQOL.Tests
         protected PluginTest(string? config = null)
         {
             System.Console.SetOut(_log);
+            // The mod loader loads the plug-in once per game; each test starts it as a new game
+            // would, with none of the state an earlier test left in its static fields.
+            foreach (FieldInfo field in typeof(BuildMenuQOLPlugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+            {
+                if (!field.IsInitOnly && !field.IsLiteral)
+                {
+                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                }
+            }
+
             if (config != null)
             {
                 Directory.CreateDirectory("BepInEx/config");
