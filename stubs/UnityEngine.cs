@@ -115,7 +115,7 @@ namespace UnityEngine
             }
 
             components.Add(component);
-            component.GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
+            component.RunMessage("Awake");
             return component;
         }
 
@@ -201,8 +201,12 @@ namespace UnityEngine
             }
 
             destroyed = true;
-            GetType().GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
+            RunMessage("OnDestroy");
         }
+
+        /// <summary>Runs the component's own method of that name, public or not, where it has one.</summary>
+        internal void RunMessage(string method)
+            => GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
     }
 
     public class Behaviour : Component
@@ -431,7 +435,7 @@ namespace UnityEngine
             {
                 if (behaviour.isActiveAndEnabled)
                 {
-                    behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null);
+                    behaviour.RunMessage(method);
                 }
             }
         }
