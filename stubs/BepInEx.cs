@@ -96,11 +96,12 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (!_entries.TryGetValue(section + "/" + key, out ConfigEntryBase? entry))
+            string sectionAndKey = section + "/" + key;
+            if (!_entries.TryGetValue(sectionAndKey, out ConfigEntryBase? entry))
             {
                 entry = new ConfigEntry<T>(defaultValue);
-                _entries.Add(section + "/" + key, entry);
-                if (_fileValues.TryGetValue(section + "/" + key, out string? text))
+                _entries.Add(sectionAndKey, entry);
+                if (_fileValues.TryGetValue(sectionAndKey, out string? text))
                 {
                     entry.SetSerializedValue(text);
                 }
