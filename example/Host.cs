@@ -24,6 +24,9 @@ namespace BuildMenuQOL.Example
 
         public BuildMenuQOLPlugin Plugin { get; }
 
+        /// <summary>The plug-in's copy of the filter badge at the Repair button, once it is made.</summary>
+        public Text? RepairBadge => Resources.FindObjectsOfTypeAll<Text>().FirstOrDefault(text => text.name == "BuildMenuQOLRepairHotkeyBadge");
+
         public void Run(params string[] lines)
         {
             foreach (string line in lines)
@@ -106,13 +109,12 @@ namespace BuildMenuQOL.Example
             Player player = Scene.Player;
             BuildUi menu = Scene.BuildUi;
             string queued = string.Join(",", player.GetInventory().GetAllItemsInGridOrder().Where(player.IsEquipActionQueued).Select(item => item.m_shared.m_name));
-            Text? repairBadge = Resources.FindObjectsOfTypeAll<Text>().FirstOrDefault(text => text.name == "BuildMenuQOLRepairHotkeyBadge");
             return $"frame {Time.frameCount}: right={Name(player.RightItem)} left={Name(player.LeftItem)} queued={Or(queued)} " +
                 $"piece={Or(player.GetSelectedPiece()?.m_name)} menu={(Hud.IsPieceSelectionVisible() ? "open" : "closed")} " +
                 $"tab={menu.m_tabHandler.m_tabs[menu.m_tabHandler.GetActiveTab()].m_button.name} " +
                 $"filter={(menu.SearchFieldFocused ? "focused" : "unfocused")} inventory={(InventoryGui.IsVisible() ? "open" : "closed")} " +
                 $"special={Or(menu.m_specialPieceButton?.m_piece?.m_name)} | badges: filter {Badge(Scene.FilterBadge)}, " +
-                $"repair {Badge(repairBadge)}, previous {Badge(Scene.PreviousTabText)}, next {Badge(Scene.NextTabText)}";
+                $"repair {Badge(RepairBadge)}, previous {Badge(Scene.PreviousTabText)}, next {Badge(Scene.NextTabText)}";
         }
 
         private void Frame()

@@ -217,8 +217,6 @@ namespace BuildMenuQOL.Tests
 
     public class BadgeTests : PluginTest
     {
-        private static Text? RepairBadge => Resources.FindObjectsOfTypeAll<Text>().FirstOrDefault(text => text.name == "BuildMenuQOLRepairHotkeyBadge");
-
         [Fact]
         public void TheBadgesShowTheConfiguredKeysAndTheRepairBadgeSitsAtTheRepairButtonsCorner()
         {
@@ -226,24 +224,24 @@ namespace BuildMenuQOL.Tests
             Assert.Equal(new[] { "G", "Z", "C" }, new[] { Scene.FilterBadge.text, Scene.PreviousTabText.text, Scene.NextTabText.text });
 
             Run("C", "C", "C");
-            Assert.Equal("`", RepairBadge!.text);
+            Assert.Equal("`", Host.RepairBadge!.text);
             Vector3[] corners = new Vector3[4];
             ((RectTransform)Scene.BuildUi.m_specialPieceButton!.transform).GetWorldCorners(corners);
-            Assert.Equal((corners[1].x - 12f, corners[1].y + 12f), (RepairBadge.transform.position.x, RepairBadge.transform.position.y));
+            Assert.Equal((corners[1].x - 12f, corners[1].y + 12f), (Host.RepairBadge.transform.position.x, Host.RepairBadge.transform.position.y));
 
             Run("set Hotkeys/Repair Mode = LeftShift + R");
-            Assert.Equal("Shift + R", RepairBadge.text);
+            Assert.Equal("Shift + R", Host.RepairBadge.text);
         }
 
         [Fact]
         public void EachBadgeFollowsItsShowSettingAndTheRepairBadgeHidesOnAGamepad()
         {
             Run("menu", "wait 10", "E", "E", "E", "set Hotkeys/Show Repair Hotkey Badge = false");
-            Assert.False(RepairBadge!.isActiveAndEnabled);
+            Assert.False(Host.RepairBadge!.isActiveAndEnabled);
             Run("set Hotkeys/Show Repair Hotkey Badge = true", "gamepad");
-            Assert.False(RepairBadge.isActiveAndEnabled);
+            Assert.False(Host.RepairBadge.isActiveAndEnabled);
             Run("mouse");
-            Assert.True(RepairBadge.isActiveAndEnabled);
+            Assert.True(Host.RepairBadge.isActiveAndEnabled);
 
             Run("set Hotkeys/Show Filter Hotkey Badge = false", "set Hotkeys/Show Tab Switch Hotkey Badges = false");
             Assert.False(Scene.FilterBadge.enabled || Scene.PreviousTabText.enabled || Scene.NextTabText.enabled);
@@ -300,7 +298,7 @@ namespace BuildMenuQOL.Tests
             own.Setup(Scene.Hammer.m_shared.m_availablePieces![1], Scene.BuildUi);
             Scene.BuildUi.m_specialPieceButton = own;
             Run("menu");
-            Assert.Contains(Resources.FindObjectsOfTypeAll<Text>(), text => text.name == "BuildMenuQOLRepairHotkeyBadge");
+            Assert.NotNull(Host.RepairBadge);
             Assert.Equal("Workbench", own.m_piece!.m_name);
 
             Scene.BuildUi.m_specialPieceButton = null;
